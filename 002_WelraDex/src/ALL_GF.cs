@@ -13,7 +13,7 @@ namespace WelraDex
 {
     public static class GF
     {
-        public static IEnumerable<T> GetRevitElements<T>(Document doc) where T : Element
+        public static IEnumerable<T> GetRevitElements<T>(this Document doc) where T : Element
         {
             return new FilteredElementCollector(doc).OfClass(typeof(T)).OfType<T>();
         }
@@ -24,7 +24,7 @@ namespace WelraDex
         /// types and "PM Toposolid 3" taken, it yields "PM Toposolid 4". First() throws if the
         /// document has no toposolid types.
         /// </summary>
-        public static ToposolidType GetUniqueToposolidType(Document doc, string append = "")
+        public static ToposolidType GetUniqueToposolidType(this Document doc, string append = "")
         {
             var name = $"PM Toposolid {append}".Trim();
             var types = GetRevitElements<ToposolidType>(doc);

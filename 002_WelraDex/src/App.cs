@@ -291,7 +291,7 @@ namespace WelraDex
         TopoElement _selectedTopo;
         bool _mergeValid;
         bool _isFromHistory;
-        public MainDialogEventHandler(ExternalCommandData cmdData)
+        public MainDialogEventHandler(ExternalCommandData cmdData = null)
         {
             _commandData = cmdData;
         }

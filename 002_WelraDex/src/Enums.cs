@@ -12,7 +12,9 @@ namespace WelraDex
         Rails,
         SmartSite,
         TexturedMesh,
-        PointCloud
+        PointCloud,
+        GeoJSON,
+        TIN
     }
 
     public enum Sources

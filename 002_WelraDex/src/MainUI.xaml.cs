@@ -17,8 +17,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using WelraDex.Properties;
-using DM = WelraDex.DeviceManager;
-using GF = WelraDex.GeneralFunctions;
 
 namespace WelraDex
 {

@@ -114,8 +114,79 @@ public delegate void HttpRequestCallbackEventHandler(
 
 namespace DM
 {
-    public class AuthServerWrapper
+    /// <summary>
+    /// Drives the native auth server and turns the callbacks that this wrapper raises into the
+    /// dictionaries its callers read.
+    /// </summary>
+    public class AuthServerWrapper : IDisposable
     {
+        private readonly string _clientId;
+        private readonly AuthServerNative.AuthServer _server;
+        private GCHandle _handle;
+        private Action<Dictionary<string, string>> _onSignIn;
+        private Action<Dictionary<string, string>> _onSignedIn;
+        private Action<Dictionary<string, string>> _onHttpRequest;
+
+        public unsafe AuthServerWrapper(string clientId)
+        {
+            _clientId = clientId;
+            _server = new AuthServerNative.AuthServer(clientId);
+            _handle = GCHandle.Alloc(this);
+            DomainModelingBackend.OAuthRedirectCallback += OnOAuthRedirect;
+            DomainModelingBackend.SignedInCallback += OnSignedIn;
+            DomainModelingBackend.HttpRequestCallback += OnHttpRequest;
+            _server.SetCallbacks(&AuthCallbackTrampolines.OnSignIn, &AuthCallbackTrampolines.OnSignedIn,
+                &AuthCallbackTrampolines.OnHttpRequest, (void*)GCHandle.ToIntPtr(_handle));
+        }
+
+        public void SetLocale(string lang, string jsonStrings) => _server.SetLocale(lang, jsonStrings);
+        public void SetOnSignInCallback(Action<Dictionary<string, string>> callback) => _onSignIn = callback;
+        public void SetOnSignedInCallback(Action<Dictionary<string, string>> callback) => _onSignedIn = callback;
+        public void SetHttpCallback(Action<Dictionary<string, string>> callback) => _onHttpRequest = callback;
+        public void Start() => _server.Start();
+        public void Stop() => _server.Stop();
+        public void RevokeToken() => _server.RevokeToken();
+        public string GetBaseUrl() => _server.GetBaseUrl();
+        public void ReceiveHttpRequest(string requestId, string json) => _server.ReceiveHttpRequest(ulong.Parse(requestId), json);
+        public void CancelRequest(string requestId) => _server.CancelRequest(ulong.Parse(requestId));
+
+        public void Dispose()
+        {
+            _server.Dispose();
+            DomainModelingBackend.OAuthRedirectCallback -= OnOAuthRedirect;
+            DomainModelingBackend.SignedInCallback -= OnSignedIn;
+            DomainModelingBackend.HttpRequestCallback -= OnHttpRequest;
+            if (_handle.IsAllocated)
+                _handle.Free();
+        }
+
+        private void OnOAuthRedirect(Object sender, OAuthRedirectCallbackEventArgs arg)
+        {
+            if (sender == this)
+                _onSignIn?.Invoke(new Dictionary<string, string> { { "url", arg.redirectLink } });
+        }
+
+        private void OnSignedIn(Object sender, SignedInCallbackEventArgs arg)
+        {
+            // The callers append their own &-parameters to login_url, so it carries a query.
+            if (sender == this && arg.wasSuccessful)
+                _onSignedIn?.Invoke(new Dictionary<string, string> { { "login_url", $"{GetBaseUrl()}login?client_id={Uri.EscapeDataString(_clientId)}" } });
+        }
+
+        private void OnHttpRequest(Object sender, HttpRequestCallbackEventArgs arg)
+        {
+            if (sender != this)
+                return;
+            int contentType = Array.FindIndex(arg.headerKeys, key => key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase));
+            _onHttpRequest?.Invoke(new Dictionary<string, string>
+            {
+                { "request_id", arg.id.ToString() },
+                { "url", arg.url },
+                { "content_type", contentType >= 0 ? arg.headerVals[contentType] : string.Empty },
+                { "body", arg.hasJsonData ? arg.jsonData : arg.body },
+            });
+        }
+
         public unsafe void InvokeSignInCallback(
             std.auth_server_OAuth_redirect_callback_params* nativeParams)
         {

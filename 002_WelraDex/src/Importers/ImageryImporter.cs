@@ -462,7 +462,7 @@ namespace WelraDex.Importers
             for (int i = 0; i < materials.Count; i++)
             {
                 var material = materials[i];
-                var texture = material.Texture;
+                var texture = material.AlbedoTexture;
                 if (texture != null)
                 {
                     string ext = null;
@@ -482,7 +482,7 @@ namespace WelraDex.Importers
                         // from overwriting image files in the same folder.
                         var materialName = GF.UniqueMatName(doc, "PM ImageryTile " + $"{i}");
                         var path = Path.Combine(_imageFolder, $"{materialName}_{Guid.NewGuid():N}.{ext}");
-                        File.WriteAllBytes(path, texture.Blob);
+                        File.WriteAllBytes(path, Convert.FromBase64String(texture.URLOrBase64));
                         var revitMaterialId = Material.Create(doc, materialName);
                         var revitMaterial = doc.GetElement(revitMaterialId) as Material;
                         materialObject = new MaterialObject(revitMaterial, matSize);

@@ -7,7 +7,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
-using Data  = WelraDex.MainDialog.Window.UI.Data;
 using Properties = WelraDex.Properties;
 
 namespace WelraDex.Importers
