@@ -228,12 +228,12 @@ namespace WelraDex
                     if (totalBytes.HasValue)
                     {
                         progressData.TotalBytes = totalBytes.Value;
-                        progress.Report(progressData);
                     }
                     else
                     {
                         progressData.TotalBytes = -1;
                     }
+                    progress.Report(progressData);
                 }
 
                 return new DeliverableObject(memoryStream.ToArray());

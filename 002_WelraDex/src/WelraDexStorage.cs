@@ -9,7 +9,7 @@ namespace WelraDex
     /// Stores per-project WelraDex values on a Revit element through extensible storage, reading
     /// a V1 schema as a fallback and moving its data to V2 on the first write.
     /// </summary>
-    public class WelraDexStorage
+    public static class WelraDexStorage
     {
         private const string VenderId = "zalnotro";
         private const string SchemaGuid_V1 = "d68d6425-1b96-41dc-8729-4646d2350782";
@@ -72,7 +72,7 @@ namespace WelraDex
         /// Returns default(T) for a null or deleted element, or when neither schema holds the data;
         /// reading V1 also needs the key to exist there, since V1 has fewer fields.
         /// </summary>
-        public static T ReadData<T>(Element element, string key)
+        public static T ReadData<T>(this Element element, string key)
         {
             if (element == null || !element.IsValidObject)
                 return default(T);
@@ -107,7 +107,7 @@ namespace WelraDex
         /// Must run inside an open transaction. T must match the field type declared in GetSchema,
         /// or Entity.Set throws.
         /// </summary>
-        public static void WriteData<T>(Element element, string key, T inputValue)
+        public static void WriteData<T>(this Element element, string key, T inputValue)
         {
             var schemaV1 = GetSchemaV1();
 

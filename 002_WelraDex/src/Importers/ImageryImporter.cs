@@ -531,19 +531,19 @@ namespace WelraDex.Importers
 
                 if (xOffset != null)
                 {
-                    ((genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldOffsetX) as AssetPropertyDistance).Value = xOffset.Value);
+                    (genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldOffsetX) as AssetPropertyDistance).Value = xOffset.Value;
                 }
                 if (yOffset != null)
                 {
-                    ((genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldOffsetY) as AssetPropertyDistance).Value = yOffset.Value);
+                    (genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldOffsetY) as AssetPropertyDistance).Value = yOffset.Value;
                 }
                 if (xSize != null)
                 {
-                    ((genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldScaleX) as AssetPropertyDistance).Value = xSize.Value);
+                    (genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldScaleX) as AssetPropertyDistance).Value = xSize.Value;
                 }
                 if (ySize != null)
                 {
-                    ((genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldScaleY) as AssetPropertyDistance).Value = ySize.Value);
+                    (genericDiffuseAsset.FindByName(UnifiedBitmap.TextureRealWorldScaleY) as AssetPropertyDistance).Value = ySize.Value;
                 }
 
                 editScope.Commit(true);
