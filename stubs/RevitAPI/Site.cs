@@ -306,6 +306,8 @@ namespace Autodesk.Revit.DB
         // The host of a subdivision; InvalidElementId for a main toposolid.
         public ElementId HostTopoId { get; }
 
+        public ElementId LevelId => levelId;
+
         public ICollection<ElementId> GetSubDivisionIds()
         {
             return Document.Elements.OfType<Toposolid>().Where(t => t.HostTopoId == Id).Select(t => t.Id).ToList();
