@@ -1,4 +1,6 @@
+using System.Text;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Visual;
 using Newtonsoft.Json;
 using WelraDex.DataStructures;
 using WelraDex.Importers;
@@ -6,8 +8,8 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // Jobs 7, 8 and 9: roads and the like, buildings and land cover, feature by feature as
-    // GeoJsonImporter.OnImport hands each one to AddDataFeature, without a target terrain.
+    // Jobs 7, 8 and 9: roads and the like, buildings and land cover, without a target terrain: a whole
+    // deliverable through OnImport, and feature by feature as OnImport hands each to AddDataFeature.
     // GeoJsonImporter.ImportPolygonCoords names WPF's message box types, so the JIT can't compile it
     // here: flat polygons are reached through StandardPolygonDs, which it calls without a terrain.
     [Collection(RevitHost.Name)]
@@ -17,23 +19,26 @@ namespace WelraDex.Tests
         private const string LINE = "[[-71.0598,42.3584],[-71.0590,42.3586],[-71.0580,42.3590]]";
 
         [Fact]
-        public void EachLineMakesOneShapeTypedByCategoryWithItsFillMaterial()
+        public void EachLineMakesOneShapeTypedByCategoryWithItsFillMaterialAllGrouped()
         {
             Document doc = RevitHost.NewProject();
-            var importer = (GeoJsonImporter)RevitHost.CreateImporter("Roads");
             string road = "{\"cat\":\"road\",\"fill\":\"#ff0000\"}";
 
-            var ids = Import(doc, importer,
+            var group = (Group)new RoadImport().Run(
                 Feature("LineString", LINE, road),
                 Feature("MultiLineString", $"[{LINE},{LINE}]", road),
                 Feature("LineString", LINE, road, type: "Other"));
 
-            Assert.Equal(3, ids.Count);
+            var ids = group.GetMemberIds();
+            Assert.Equal("PM - Roads", group.GroupType.Name);
+            Assert.Equal("WelraDex Source: OSM", group.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+            Assert.True(group.Pinned);
             Assert.Equal(new[] { 2, 2, 2 }, ids.Select(id => doc.GetElement(id).get_Geometry(new Options()).OfType<Line>().Count()));
             Assert.All(ids, id => Assert.Equal("WelraDex - road", doc.GetElement(doc.GetElement(id).GetTypeId()).Name));
             var material = GF.GetRevitElements<Material>(doc).Single(m => m.Name.StartsWith("WelraDex - road"));
             Assert.Equal("WelraDex - road25500", material.Name);
-            Assert.Equal(255, material.Color.Red);
+            var appearance = ((AppearanceAssetElement)doc.GetElement(material.AppearanceAssetId)).GetRenderingAsset();
+            Assert.Equal(255, ((AssetPropertyDoubleArray4d)appearance.FindByName(Generic.GenericDiffuse)).GetValueAsColor().Red);
         }
 
         [Fact]
@@ -113,6 +118,18 @@ namespace WelraDex.Tests
         {
             BoundingBoxXYZ box = shape.get_BoundingBox(null);
             return box.Max.Z - box.Min.Z;
+        }
+
+        // Runs the import of a deliverable as the import handler does, in its transaction.
+        private class RoadImport : GeoJsonImporter
+        {
+            public RoadImport() : base(RevitHost.Payload("Roads")) { }
+
+            public Element Run(params string[] features)
+            {
+                byte[] geojson = Encoding.UTF8.GetBytes($"{{\"type\":\"FeatureCollection\",\"features\":[{string.Join(",", features)}]}}");
+                return RevitHost.InTransaction(doc, () => OnImport(new DeliverableObject(geojson)));
+            }
         }
 
         // Reaches the flat polygon builder that ImportPolygonCoords calls where there is no terrain.

@@ -7,8 +7,9 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // The rules the imports rest on: which importer a transaction gets, colours, unique names, heights
-    // in metres, the point cloud's zip (job 13) and the saved deliverable paths (job 17).
+    // The rules the imports rest on: which importer a transaction gets, colours, unique names, the
+    // failures met on commit, heights in metres, the point cloud's zip (job 13) and the saved
+    // deliverable paths (job 17).
     [Collection(RevitHost.Name)]
     public class ImportRulesTests
     {
@@ -48,15 +49,41 @@ namespace WelraDex.Tests
             {
                 Material.Create(doc, "PM Tile");
                 Material.Create(doc, "PM Tile1");
+                Material.Create(doc, "PM Tile2");
                 var ids = new List<ElementId> { DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel)).Id };
                 doc.Create.NewGroup(ids).GroupType.Name = "PM - Roads";
                 return 0;
             });
 
-            Assert.Equal("PM Tile2", GF.UniqueMatName(doc, "PM Tile"));
+            Assert.Equal("PM Tile3", GF.UniqueMatName(doc, "PM Tile"));
             Assert.Equal("PM Free", GF.UniqueMatName(doc, "PM Free"));
             Assert.Equal("PM - Roads 1", GF.UniqueGroupName(doc, "PM - Roads"));
             Assert.Equal("PM - Water", GF.UniqueGroupName(doc, "PM - Water"));
+        }
+
+        [Fact]
+        public void FailuresOnCommitAreDeletedOrResolvedByTheImportsHandler()
+        {
+            Document doc = RevitHost.NewProject();
+            var remaining = new List<FailureDefinitionId>();
+            var result = FailureProcessingResult.Continue;
+            doc.Application.FailuresProcessing += GF.Application_FailuresProcessing;
+            doc.Application.FailuresProcessing += (sender, e) =>
+            {
+                remaining.AddRange(e.GetFailuresAccessor().GetFailureMessages().Select(m => m.GetFailureDefinitionId()));
+                result = e.GetProcessingResult();
+            };
+
+            RevitHost.InTransaction(doc, () =>
+            {
+                doc.PostFailure(new FailureMessage(BuiltInFailures.OverlapFailures.ToposolidOverlap));
+                doc.PostFailure(new FailureMessage(BuiltInFailures.JoinElementsFailures.CannotJoinElementsError));
+                doc.PostFailure(new FailureMessage(BuiltInFailures.SiteFailures.CannotIntersectSiteRegions));
+                return 0;
+            });
+
+            Assert.Equal(new[] { BuiltInFailures.SiteFailures.CannotIntersectSiteRegions }, remaining);
+            Assert.Equal(FailureProcessingResult.ProceedWithCommit, result);
         }
 
         [Fact]

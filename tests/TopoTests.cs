@@ -49,6 +49,7 @@ namespace WelraDex.Tests
             Assert.False(topo.IsSubElement());
             Assert.Equal(topo.Id, sub.GetParentElement().Id);
             Assert.Contains(sub.Id, topo.Topo.GetSubDivisionIds());
+            Assert.Equal(TopoElement.desiredHeight, sub.Element.get_Parameter(BuiltInParameter.TOPOSOLID_HEIGHTABOVELEVEL_PARAM).AsDouble());
             Assert.StartsWith("PM Toposolid Sub-region", doc.GetElement(sub.Element.GetTypeId()).Name);
             Assert.Equal(sub.Element.UniqueId, WelraDexStorage.ReadData<string>(doc.SiteLocation, "TargetTopoID"));
             Assert.Equal(new[] { sub.Id }, App.UIApplication.ActiveUIDocument.Selection.GetElementIds());
