@@ -8,7 +8,7 @@ namespace WelraDex.Tests
     [Collection(RevitHost.Name)]
     public class TopoTests
     {
-        private static readonly List<XYZ> POINTS = new List<XYZ> { new XYZ(-200, -200, 3), new XYZ(200, -200, 5), new XYZ(200, 200, 8), new XYZ(-200, 200, 4) };
+        private static readonly List<XYZ> POINTS = new List<XYZ> { new XYZ(150, 150, 3), new XYZ(400, 150, 5), new XYZ(400, 400, 8), new XYZ(150, 400, 4) };
 
         [Fact]
         public void CreateMakesAToposolidOnTheLevelWithTheNextFreeTypeName()
@@ -27,9 +27,9 @@ namespace WelraDex.Tests
             Assert.Equal(ground.Id, topo.Topo.LevelId);
             Assert.Equal("PM Toposolid 3", doc.GetElement(topo.Topo.GetTypeId()).Name);
             Assert.Single(GF.GetRevitElements<Level>(doc), l => l.Name == "PM Ground Level");
-            // Without "PM View 3D" the box comes from the slab shape's vertices, which are the points.
+            // Without "PM View 3D" the box comes from the slab shape's vertices alone, all over 100 ft from the origin.
             BoundingBoxXYZ box = topo.GetBoundingBox();
-            Assert.Equal((-200, -200, 200, 200), (box.Min.X, box.Min.Y, box.Max.X, box.Max.Y));
+            Assert.Equal((150, 150, 400, 400), (box.Min.X, box.Min.Y, box.Max.X, box.Max.Y));
         }
 
         [Fact]
@@ -38,7 +38,7 @@ namespace WelraDex.Tests
             Document doc = RevitHost.NewProject();
             var topo = RevitHost.InTransaction(doc, () => PMTopoSolid.Create(doc, POINTS, null, TopoElement.GetGroundLevel(doc).Id));
             var loop = new CurveLoop();
-            var corners = new[] { new XYZ(0, 0, 0), new XYZ(50, 0, 0), new XYZ(50, 50, 0), new XYZ(0, 50, 0) };
+            var corners = new[] { new XYZ(200, 200, 0), new XYZ(250, 200, 0), new XYZ(250, 250, 0), new XYZ(200, 250, 0) };
             for (int i = 0; i < 4; i++)
                 loop.Append(Line.CreateBound(corners[i], corners[(i + 1) % 4]));
 

@@ -169,9 +169,10 @@ namespace WelraDex.DataStructures
             // is to get slab shape editor and go through the vertices
             if (bbox == null)
             {
-                // A new BoundingBoxXYZ starts from its own default Min and Max, and the loop below
-                // only widens them.
+                // Starts inverted, so that the vertices alone make the box.
                 bbox = new BoundingBoxXYZ();
+                bbox.Min = new XYZ(double.MaxValue, double.MaxValue, double.MaxValue);
+                bbox.Max = new XYZ(double.MinValue, double.MinValue, double.MinValue);
 
                 // A subdivision walks its parent's vertices, so the box covers the whole host
                 // rather than the subdivision.
