@@ -39,8 +39,9 @@ namespace WelraDex.Tests
             string login = await loginUrl.Task.WaitAsync(Wait);
 
             Assert.Contains("Signed in! You can close this tab.", page);
-            Assert.StartsWith(server.GetBaseUrl(), login);
-            Assert.Contains("?", login);
+            // The sign-in leads to the product's page, not back to the sign-in server.
+            Assert.DoesNotContain(server.GetBaseUrl(), login);
+            Assert.Contains("?client_id=client", login);
             Assert.False(otherCalled);
         }
 

@@ -1,6 +1,8 @@
 // Stand-in for the native sign-in (auth) server, a sign-in service that is not rebuilt here. This
-// plain loopback server lets the add-in's code run: it listens on a free port of 127.0.0.1 and
+// plain loopback server lets the add-in's code run: it listens on a free port of localhost and
 // raises its three callbacks through the function pointers it is handed, with the std structs.
+// A second listener stands in for the product's online web page, where a sign-in leads: it shows
+// the query it was opened with, posts actions to the add-in and lists the calls the add-in makes.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -21,6 +23,8 @@ namespace AuthServerNative
         private unsafe void* _context;
         private HttpListener _listener;
         private string _baseUrl = string.Empty;
+        private HttpListener _pageListener;
+        private string _pageUrl = string.Empty;
         private string _pendingState;
         private string _token;
         private long _lastRequestId;
@@ -51,19 +55,33 @@ namespace AuthServerNative
 
         public void Start()
         {
+            if (_pageListener == null)
+            {
+                // The online page stays up while the sign-in server stops and starts again.
+                _pageUrl = $"http://localhost:{FreePort()}/";
+                _pageListener = new HttpListener();
+                _pageListener.Prefixes.Add(_pageUrl);
+                _pageListener.Start();
+                _ = Listen(_pageListener, HandlePage);
+            }
+
             if (_listener != null)
                 return;
 
+            _baseUrl = $"http://localhost:{FreePort()}/";
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(_baseUrl);
+            _listener.Start();
+            _ = Listen(_listener, Handle);
+        }
+
+        private static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-
-            _baseUrl = $"http://127.0.0.1:{port}/";
-            _listener = new HttpListener();
-            _listener.Prefixes.Add(_baseUrl);
-            _listener.Start();
-            _ = Listen(_listener);
+            return port;
         }
 
         public void Stop()
@@ -86,6 +104,14 @@ namespace AuthServerNative
             return _baseUrl;
         }
 
+        /// <summary>
+        /// The page a sign-in leads to, with client_id in its query.
+        /// </summary>
+        public string GetLoginUrl()
+        {
+            return $"{_pageUrl}?client_id={Uri.EscapeDataString(_clientId)}";
+        }
+
         public void ReceiveHttpRequest(ulong id, string json)
         {
             if (_requests.TryRemove(id, out var pending))
@@ -101,9 +127,11 @@ namespace AuthServerNative
         public void Dispose()
         {
             Stop();
+            _pageListener?.Close();
+            _pageListener = null;
         }
 
-        private async Task Listen(HttpListener listener)
+        private async Task Listen(HttpListener listener, Func<HttpListenerContext, Task> handle)
         {
             while (listener.IsListening)
             {
@@ -116,7 +144,7 @@ namespace AuthServerNative
                 {
                     return;
                 }
-                _ = Task.Run(() => Handle(context));
+                _ = Task.Run(() => handle(context));
             }
         }
 
@@ -169,6 +197,63 @@ namespace AuthServerNative
                 await Answer(response, 500, "text/plain", e.Message);
             }
         }
+
+        private async Task HandlePage(HttpListenerContext context)
+        {
+            var query = context.Request.QueryString;
+            string rows = string.Concat(query.AllKeys.Select(key =>
+                $"<tr><td>{WebUtility.HtmlEncode(key)}</td><td>{WebUtility.HtmlEncode(query[key])}</td></tr>"));
+            string options = string.Concat(Actions.Select(action => $"<option>{action}</option>"));
+            string functions = string.Join(", ", Functions.Select(name => $"'{name}'"));
+            await Answer(context.Response, 200, "text/html", $$"""
+                <html lang="{{_lang}}"><head><title>{{_clientId}}</title></head><body>
+                <h1>{{_clientId}}</h1>
+                <h2>Opened with</h2><table>{{rows}}</table>
+                <h2>Send to the add-in</h2>
+                <select id="action">{{options}}</select>
+                <p><textarea id="payload" rows="8" cols="80">[]</textarea></p>
+                <button onclick="send()">Send</button> <span id="error"></span>
+                <h2>Calls from the add-in</h2><ol id="calls"></ol>
+                <script>
+                function send() {
+                    const error = document.getElementById('error');
+                    error.textContent = '';
+                    try {
+                        const payload = JSON.parse(document.getElementById('payload').value);
+                        if (!Array.isArray(payload)) throw new Error('The payload must be a JSON array.');
+                        window.chrome.webview.postMessage({ action: document.getElementById('action').value, payload: payload });
+                    } catch (e) {
+                        error.textContent = e.message;
+                    }
+                }
+                for (const name of [{{functions}}]) {
+                    window[name] = function (...args) {
+                        const item = document.createElement('li');
+                        item.textContent = name + '(' + args.map(arg => JSON.stringify(arg)).join(', ') + ')';
+                        document.getElementById('calls').appendChild(item);
+                    };
+                }
+                </script>
+                </body></html>
+                """);
+        }
+
+        // The actions the add-in reads from a web message, and the page functions it calls.
+        private static readonly string[] Actions =
+        {
+            "onSignout", "onSessionExpired", "onCesiumInitialized", "importFromHistory", "getTargetTerrainSurfaceAndImport",
+            "geojson_ready", "onImageryImportStarted", "onImageTileReceived", "onImageryImportComplete", "onImageryImportError",
+            "onShowPreview", "onHidePreview", "onTransactionProcessing", "onTransactionConfirmed", "onTransactionCompleted",
+            "onTransactionCancelled", "onLinkClicked", "pickSurfaceTool", "onTargetSurfaceRemoved", "onClientNotCompatible",
+            "onPluginUpdateRequired", "onInstallPluginUpdate", "onIgnorePluginUpdate",
+        };
+
+        private static readonly string[] Functions =
+        {
+            "deliverableFailed", "downloadDeliverableBytes", "downloadDeliverablePercent", "errorStartImportFromPlugin",
+            "loadTargetSurface", "pluginCancelTxn", "pluginConfirmTxn", "pluginImportComplete", "pluginStartProcessing",
+            "removeTargetSurface", "setTerrainMerge", "startImportFromPlugin",
+        };
 
         private string Text(string key)
         {

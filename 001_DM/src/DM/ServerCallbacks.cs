@@ -120,7 +120,6 @@ namespace DM
     /// </summary>
     public class AuthServerWrapper : IDisposable
     {
-        private readonly string _clientId;
         private readonly AuthServerNative.AuthServer _server;
         private GCHandle _handle;
         private Action<Dictionary<string, string>> _onSignIn;
@@ -129,7 +128,6 @@ namespace DM
 
         public unsafe AuthServerWrapper(string clientId)
         {
-            _clientId = clientId;
             _server = new AuthServerNative.AuthServer(clientId);
             _handle = GCHandle.Alloc(this);
             DomainModelingBackend.OAuthRedirectCallback += OnOAuthRedirect;
@@ -170,7 +168,7 @@ namespace DM
         {
             // The callers append their own &-parameters to login_url, so it carries a query.
             if (sender == this && arg.wasSuccessful)
-                _onSignedIn?.Invoke(new Dictionary<string, string> { { "login_url", $"{GetBaseUrl()}login?client_id={Uri.EscapeDataString(_clientId)}" } });
+                _onSignedIn?.Invoke(new Dictionary<string, string> { { "login_url", _server.GetLoginUrl() } });
         }
 
         private void OnHttpRequest(Object sender, HttpRequestCallbackEventArgs arg)
