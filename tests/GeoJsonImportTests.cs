@@ -27,16 +27,17 @@ namespace WelraDex.Tests
             var group = (Group)new RoadImport().Run(
                 Feature("LineString", LINE, road),
                 Feature("MultiLineString", $"[{LINE},{LINE}]", road),
-                Feature("LineString", LINE, road, type: "Other"));
+                Feature("LineString", LINE, road, type: "Other"),
+                Feature("LineString", "[[-71.0598,42.3584],[-71.0590,42.3586]]", road));
 
             var ids = group.GetMemberIds();
             Assert.Equal("PM - Roads", group.GroupType.Name);
             Assert.Equal("WelraDex Source: OSM", group.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
             Assert.True(group.Pinned);
-            Assert.Equal(new[] { 2, 2, 2 }, ids.Select(id => doc.GetElement(id).get_Geometry(new Options()).OfType<Line>().Count()));
+            Assert.Equal(new[] { 2, 2, 2, 1 }, ids.Select(id => doc.GetElement(id).get_Geometry(new Options()).OfType<Line>().Count()));
             Assert.All(ids, id => Assert.Equal("WelraDex - road", doc.GetElement(doc.GetElement(id).GetTypeId()).Name));
             var material = GF.GetRevitElements<Material>(doc).Single(m => m.Name.StartsWith("WelraDex - road"));
-            Assert.Equal("WelraDex - road25500", material.Name);
+            Assert.Equal("WelraDex - road255000000", material.Name);
             var appearance = ((AppearanceAssetElement)doc.GetElement(material.AppearanceAssetId)).GetRenderingAsset();
             Assert.Equal(255, ((AssetPropertyDoubleArray4d)appearance.FindByName(Generic.GenericDiffuse)).GetValueAsColor().Red);
         }
@@ -88,7 +89,7 @@ namespace WelraDex.Tests
                 Feature("LineString", LINE, "{\"cat\":\"cover\",\"CateTitle\":\"grass\",\"fill\":\"#010203\"}"),
                 Feature("LineString", LINE, "{\"cat\":\"cover\",\"CateTitle\":\"lava\",\"fill\":\"#010203\"}"));
 
-            Assert.Equal(new[] { "WelraDex - cover123", "WelraDex - cover5020550" },
+            Assert.Equal(new[] { "WelraDex - cover001002003", "WelraDex - cover050205050" },
                 GF.GetRevitElements<Material>(doc).Select(m => m.Name).Where(n => n.StartsWith("WelraDex - cover")).OrderBy(n => n));
         }
 

@@ -99,6 +99,8 @@ namespace WelraDex.Tests
             Assert.Equal((10, 2, 100), (Math.Round(plain.Height, 9), Math.Round(plain.BaseHeight, 9), Math.Round(plain.NodeHeight, 9)));
             Assert.Equal(6.096 / FOOT, extruded.Height, 9);
             Assert.Equal(9.144 / FOOT, relative.Height, 9);
+            // A value not in internal units is read in the project's display unit (feet here).
+            Assert.Equal("10.00'", 10.0.ToDisplayUnits(false));
         }
 
         [Fact]

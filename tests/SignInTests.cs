@@ -70,5 +70,26 @@ namespace WelraDex.Tests
             Assert.False(cancelled.IsSuccessStatusCode);
             Assert.Equal("cancelled", await cancelled.Content.ReadAsStringAsync());
         }
+
+        [Fact]
+        public void RequestsQueuedBeforeTheEventRunsAreEachDispatchedWithTheirOwnValues()
+        {
+            var handler = new DispatchEventHandler();
+            var dispatched = new List<(string, string, DispatchSource)>();
+            handler.OnExecute += (url, source) => dispatched.Add((url, handler.RequestID, source));
+            foreach (var id in new[] { "1", "2" })
+            {
+                handler.Pending.Enqueue(() =>
+                {
+                    handler.Url = "https://api.example/" + id;
+                    handler.RequestID = id;
+                    handler.Source = DispatchSource.HttpRequest;
+                });
+            }
+
+            handler.Execute(null);
+
+            Assert.Equal(new[] { ("https://api.example/1", "1", DispatchSource.HttpRequest), ("https://api.example/2", "2", DispatchSource.HttpRequest) }, dispatched);
+        }
     }
 }

@@ -344,9 +344,9 @@ namespace WelraDex
                             try
                             {
                                 HidePreview();
-                                // GetRevitWindow can return null, in which case this throws before
-                                // the pick starts.
-                                App.GetRevitWindow().Focus();
+                                // GetRevitWindow can return null; the pick then starts without
+                                // focusing Revit's window.
+                                App.GetRevitWindow()?.Focus();
                                 SetAoiFromSelection();
                             }
                             finally
@@ -537,9 +537,9 @@ namespace WelraDex
         async System.Threading.Tasks.Task GetTargetTerrainSurfaceAndImport()
         {
             _mergeValid = false;
-            LoadTargetSurfaceFromModel();
             try
             {
+                LoadTargetSurfaceFromModel();
                 Document doc = App.UIApplication.ActiveUIDocument.Document;
                 // The page receives the site latitude and longitude in degrees plus whether the
                 // project is already geolocated.
@@ -588,6 +588,7 @@ namespace WelraDex
         void ValidateClientOptions(JObject client_options)
         {
             bool doMerge = false;
+            _mergeValid = false;
             // Absent options or an absent "merge" key mean no merge.
             if (client_options != null && client_options.TryGetValue("merge", out JToken merge_object))
             {
@@ -944,11 +945,20 @@ namespace WelraDex
         public string Url { get; set; }
         public DispatchSource Source { get; set; }
         public event Action<string, DispatchSource> OnExecute;
+        /// <summary>
+        /// Each callback queues the setting of its values, so callbacks that arrive before Execute
+        /// runs are each dispatched with their own values.
+        /// </summary>
+        public System.Collections.Concurrent.ConcurrentQueue<Action> Pending { get; } = new System.Collections.Concurrent.ConcurrentQueue<Action>();
         public void Execute(UIApplication uiapp)
         {
-            // Nothing is dispatched while Url is empty or null.
-            if (!string.IsNullOrEmpty(Url))
-                OnExecute?.Invoke(Url, Source);
+            while (Pending.TryDequeue(out Action setValues))
+            {
+                setValues();
+                // Nothing is dispatched while Url is empty or null.
+                if (!string.IsNullOrEmpty(Url))
+                    OnExecute?.Invoke(Url, Source);
+            }
         }
 
         public string GetName()

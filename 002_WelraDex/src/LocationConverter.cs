@@ -32,7 +32,7 @@ namespace WelraDex
         }
 
         /// <summary>
-        /// Calculate the distance in meters from the geolocation of the Revit file and the latitude and longitude coordinates
+        /// Calculate the distance in internal units (feet) from the geolocation of the Revit file and the latitude and longitude coordinates
         /// </summary>
         /// <param name="doc">Current Document</param>
         /// <param name="latitude">Latitude</param>

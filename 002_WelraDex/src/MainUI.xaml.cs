@@ -54,16 +54,18 @@ namespace WelraDex
                         break;
                     case DispatchSource.HttpRequest:
                         var request_id = dispatchHandler.RequestID;
-                        if (!string.IsNullOrEmpty(request_id) && !string.IsNullOrEmpty(url) && !string.IsNullOrEmpty(dispatchHandler.ContentType) && !string.IsNullOrEmpty(dispatchHandler.Body))
+                        var contentType = dispatchHandler.ContentType;
+                        var body = dispatchHandler.Body;
+                        if (!string.IsNullOrEmpty(request_id) && !string.IsNullOrEmpty(url) && !string.IsNullOrEmpty(contentType) && !string.IsNullOrEmpty(body))
                         {
-                            using var client = await GetHTTPClient(url);
-
-                            using var content = new StringContent(dispatchHandler.Body, Encoding.UTF8, dispatchHandler.ContentType);
-                             
-                            using var response = await client.PostAsync(url, content);
-
                             try
                             {
+                                using var client = await GetHTTPClient(url);
+
+                                using var content = new StringContent(body, Encoding.UTF8, contentType);
+
+                                using var response = await client.PostAsync(url, content);
+
                                 var responseString = await response.Content.ReadAsStringAsync();
                                 var result = new 
                                 { 
@@ -101,8 +103,11 @@ namespace WelraDex
             {
                 if (args.TryGetValue("url", out string urlString))
                 {
-                    dispatchHandler.Url = urlString;
-                    dispatchHandler.Source = DispatchSource.SignIn;
+                    dispatchHandler.Pending.Enqueue(() =>
+                    {
+                        dispatchHandler.Url = urlString;
+                        dispatchHandler.Source = DispatchSource.SignIn;
+                    });
                     authExternalEvent.Raise();
                 }
             });
@@ -131,8 +136,12 @@ namespace WelraDex
                         query += "&forceUpdateCheck=1";
                     }
                     MainUI.ForceUpdateCheck = false;
-                    dispatchHandler.Url = GF.AppendVersionsToUrl(loginUrlString + query + $"&viewport={viewport.ToString().ToLowerInvariant()}");
-                    dispatchHandler.Source = DispatchSource.SignedIn;
+                    var signedInUrl = GF.AppendVersionsToUrl(loginUrlString + query + $"&viewport={viewport.ToString().ToLowerInvariant()}");
+                    dispatchHandler.Pending.Enqueue(() =>
+                    {
+                        dispatchHandler.Url = signedInUrl;
+                        dispatchHandler.Source = DispatchSource.SignedIn;
+                    });
                     authExternalEvent.Raise();
                 }
             });
@@ -143,11 +152,14 @@ namespace WelraDex
                 args.TryGetValue("url", out string url);
                 args.TryGetValue("content_type", out string contentType);
                 args.TryGetValue("body", out string body);
-                dispatchHandler.Url = url;
-                dispatchHandler.RequestID = requestID;
-                dispatchHandler.ContentType = contentType;
-                dispatchHandler.Body = body;
-                dispatchHandler.Source = DispatchSource.HttpRequest;
+                dispatchHandler.Pending.Enqueue(() =>
+                {
+                    dispatchHandler.Url = url;
+                    dispatchHandler.RequestID = requestID;
+                    dispatchHandler.ContentType = contentType;
+                    dispatchHandler.Body = body;
+                    dispatchHandler.Source = DispatchSource.HttpRequest;
+                });
                 authExternalEvent.Raise();
             });
 
@@ -240,7 +252,13 @@ namespace WelraDex
             }
         public DeliverableObject DownloadToMemory(string url)
         {
-            var cookies = Browser.CoreWebView2.CookieManager.GetCookiesAsync(url).GetAwaiter().GetResult();
+            // The cookie manager completes on this (UI) thread, so the wait keeps its messages
+            // pumping rather than blocking it.
+            var cookiesTask = Browser.CoreWebView2.CookieManager.GetCookiesAsync(url);
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            cookiesTask.ContinueWith(_ => frame.Continue = false);
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            var cookies = cookiesTask.GetAwaiter().GetResult();
             var cookieContainer = new CookieContainer();
             var handler = new HttpClientHandler { CookieContainer = cookieContainer };
 
@@ -273,8 +291,10 @@ namespace WelraDex
                 Browser.CoreWebView2.AddHostObjectToScript("mainJsApi", scriptHelper);
                 Browser.CoreWebView2.Navigate(authServer.GetBaseUrl());
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.Log(e, Logger.Type.ERROR);
+                MessageBox.Show(e.Message, "Error", MessageBoxButton.OK);
             }
         }
 

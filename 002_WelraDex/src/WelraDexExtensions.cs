@@ -46,8 +46,8 @@ namespace WelraDex
         }
 
         /// <summary>
-        /// When isInternalUnit is false, the value is treated as being in the spec type id, which
-        /// is not a unit id.
+        /// When isInternalUnit is false, the value is taken in the project's display unit for the
+        /// spec.
         /// </summary>
         public static string ToDisplayUnits(this double value, bool isInternalUnit = true, ForgeTypeId type = null)
         {
@@ -55,7 +55,7 @@ namespace WelraDex
             {
                 type = SpecTypeId.Length;
             }
-            var val = isInternalUnit ? value : value.ToInternalUnits(type);
+            var val = isInternalUnit ? value : value.ToInternalUnitsType(type);
             var options = new FormatValueOptions()
             {
                 AppendUnitSymbol = true

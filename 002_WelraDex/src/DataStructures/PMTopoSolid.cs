@@ -248,7 +248,7 @@ namespace WelraDex.DataStructures
         {
             // the subdivisions should have within them a thickness of at least 0.5 feet
             // always update the main
-            ToposolidType topoType = App.UIApplication.ActiveUIDocument.Document.GetUniqueToposolidType("Sub-region");
+            ToposolidType topoType = Element.Document.GetUniqueToposolidType("Sub-region");
 
             CompoundStructure compoundStructure = topoType.GetCompoundStructure();
             CompoundStructureLayer layer = compoundStructure.GetLayers().First();

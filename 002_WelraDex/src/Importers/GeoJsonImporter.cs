@@ -264,8 +264,8 @@ namespace WelraDex.Importers
 
         /// <summary>
         /// Converts a polyline to terrain-following segments of at most about maxLength feet.
-        /// Coordinates arrive as [lng, lat], so index 1 is passed as latitude. Fewer than 2
-        /// resulting segments give an empty list, so very short lines produce an empty shape.
+        /// Coordinates arrive as [lng, lat], so index 1 is passed as latitude. A line with no
+        /// resulting segment gives an empty list, and so an empty shape.
         /// </summary>
         private List<GeometryObject> DensifyAndDrapeLineString(List<List<double>> line, DirectShapeType importType, Material mat, FeatureProperties properties)
         {
@@ -352,7 +352,7 @@ namespace WelraDex.Importers
                 }
             }
 
-            if (geomValues != null && geomValues.Count >= 2)
+            if (geomValues != null && geomValues.Count >= 1)
             {
 
                 return geomValues;
@@ -491,11 +491,12 @@ namespace WelraDex.Importers
                         ds = CreateDirecteShape(importType, geometricalObjects);
                     }
                 }
-                catch (Autodesk.Revit.Exceptions.InvalidOperationException e)
+                catch (Autodesk.Revit.Exceptions.ApplicationException e)
                 {
-                    // Only a Revit InvalidOperationException is caught here. A boolean failure and
-                    // any other failure both fall back to a flat polygon. Either message is shown
-                    // at most once per import, because both branches set the same flag.
+                    // Revit's exceptions are caught here, invalid operations and invalid arguments
+                    // (an empty profile, no terrain solid) alike. A boolean failure and any other
+                    // failure both fall back to a flat polygon. Either message is shown at most
+                    // once per import, because both branches check and set the same flag.
                     if (e.Message.Contains("Boolean operation"))
                     {
                         if (!_boolErrorShown)
@@ -504,7 +505,7 @@ namespace WelraDex.Importers
                             _boolErrorShown = true;
                         }
                     }
-                    else
+                    else if (!_boolErrorShown)
                     {
                         PMMessages.ShowWarning("Revit had an unexpected error. Some of the imported objects will be flat 2D as a result.", MessageBoxButton.OK);
                         _boolErrorShown = true;
@@ -532,7 +533,7 @@ namespace WelraDex.Importers
         /// <param name="importType">importtype for DS creation</param>
         /// <param name="mat">material thats attached to the DS</param>
         /// <param name="properties">the properties json from geojson</param>
-        /// <returns>A DirectShape based on the polygon coordinates.</returns>
+        /// <returns>A DirectShape based on the polygon coordinates, or null when no geometry could be built.</returns>
         protected virtual DirectShape StandardPolygonDs(List<List<List<double>>> polygon, DirectShapeType importType, Material mat, FeatureProperties properties)
         {
             var extrude_dir = XYZ.BasisZ;
@@ -573,7 +574,7 @@ namespace WelraDex.Importers
             }
 
 
-            return CreateDirecteShape(importType, geometricalObjects);
+            return geometricalObjects == null ? null : CreateDirecteShape(importType, geometricalObjects);
         }
 
         protected virtual DirectShape StandardLineStringDs(List<List<double>> line, DirectShapeType importType, Material mat, FeatureProperties properties)
@@ -1077,7 +1078,7 @@ namespace WelraDex.Importers
 
         /// <summary>
         /// Flat polyline at height z_value, with the same handling of short and failed segments as
-        /// the ring builder. A result with fewer than 2 segments becomes an empty list.
+        /// the ring builder. A result with no segment becomes an empty list.
         /// </summary>
         protected List<GeometryObject> createLineCurve(List<List<double>> line, double z_value = 0)
         {
@@ -1128,8 +1129,8 @@ namespace WelraDex.Importers
 
             
 
-            // if loop is valid
-            if (curves != null && curves.Count >= 2)
+            // if the line has a segment
+            if (curves != null && curves.Count >= 1)
             {
 
                 return curves;
@@ -1159,9 +1160,9 @@ namespace WelraDex.Importers
         protected Material GetFeatureMaterial(Feature feature, string importCatName)
         {
             Color color = GetColor(feature);
-            // The colour digits are joined without separators, so different colours can give the
-            // same name. For example, (1,11,1) and (11,1,1) both give "1111".
-            string colorStr = color.Red.ToString() + color.Green.ToString() + color.Blue.ToString();
+            // Each colour component takes three digits, so different colours give different names.
+            // For example, (1,11,1) gives "001011001".
+            string colorStr = color.Red.ToString("D3") + color.Green.ToString("D3") + color.Blue.ToString("D3");
             //show it white if we dont have one
             Material newMat = GF.CreateMaterial(doc, importCatName + colorStr, color);
             newMat.UseRenderAppearanceForShading = true;
