@@ -64,7 +64,7 @@ namespace WelraDex
 
         public static string AppendVersionsToUrl(string url)
         {
-            var pluginVersion = "4.1.1";
+            var pluginVersion = Constants.VERSION;
             var clientVersion = App.UIApplication.Application.VersionBuild;
             return $"{url}&pluginVersion={pluginVersion}&clientVersion={clientVersion}";
         }

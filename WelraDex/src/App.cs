@@ -97,9 +97,9 @@ namespace WelraDex
 
         void AddRibbonPanel(UIControlledApplication application)
         {
-            string tabName = "WelraDex";
+            string panelName = Constants.PLUGIN_NAME;
 
-            RibbonPanel pmPanel = application.CreateRibbonPanel(Tab.AddIns, tabName);
+            RibbonPanel pmPanel = application.CreateRibbonPanel(Tab.AddIns, panelName);
 
             var dialogBtnData = new PushButtonData("cmdMainUI", "Open Dialog", AssemblyPath, "WelraDex.MainDialog")
             {
@@ -252,15 +252,15 @@ namespace WelraDex
                 // A 400 by 1000 rectangle at the saved position stands in for the dialog; if it
                 // touches no screen's working area, for example after a monitor was unplugged, the
                 // dialog is placed at 50,50.
-                var dialogRect = new System.Drawing.Rectangle((int)left, (int)top, 400, 1000);
+                var dialogRect = new System.Drawing.Rectangle((int)left, (int)top, Constants.MAIN_UI_WIDTH, 1000);
 
                 bool intersectFound = System.Windows.Forms.Screen.AllScreens.Any(
                     screen => screen.WorkingArea.IntersectsWith(dialogRect));
 
                 if (!intersectFound)
                 {
-                    left = 50;
-                    top = 50;
+                    left = Constants.DEFAULT_DIALOG_LEFT;
+                    top = Constants.DEFAULT_DIALOG_TOP;
                 }
                     
                 Window.Left = left;
@@ -561,13 +561,13 @@ namespace WelraDex
         void ShowPreview()
         {
             MainDialog.Window.SizeToContent = System.Windows.SizeToContent.Width;
-            MainDialog.Window.UI.MinWidth = 1200;
+            MainDialog.Window.UI.MinWidth = Constants.MAIN_UI_EXTENDED_WIDTH;
             Properties.WelraDexSettings.Default.ViewportOpened = true;
         }
         void HidePreview()
         {
             MainDialog.Window.SizeToContent = System.Windows.SizeToContent.Width;
-            MainDialog.Window.UI.MinWidth = 400;
+            MainDialog.Window.UI.MinWidth = Constants.MAIN_UI_WIDTH;
             Properties.WelraDexSettings.Default.ViewportOpened = false;
         }
 
@@ -626,7 +626,7 @@ namespace WelraDex
             // Only writes when a target resolves, so no transaction is needed when nothing is
             // stored; callers outside a transaction rely on this.
             if (GetTargetTerrainFromModel() != null)
-                WelraDexStorage.WriteData(App.UIApplication.ActiveUIDocument.Document.SiteLocation, "TargetTopoID", string.Empty);
+                WelraDexStorage.WriteData(App.UIApplication.ActiveUIDocument.Document.SiteLocation, StorageParameters.TargetTopoID, string.Empty);
         }
 
         TopoElement GetAndSelectTerrainTargetSurface()
@@ -665,14 +665,14 @@ namespace WelraDex
             {
                 if (isInTransaction == true)
                 {
-                    WelraDexStorage.WriteData(doc.SiteLocation, "TargetTopoID", topo.Element.UniqueId);
+                    WelraDexStorage.WriteData(doc.SiteLocation, StorageParameters.TargetTopoID, topo.Element.UniqueId);
                 }
                 else
                 {
                     using (var txn = new Transaction(doc, "WelraDex: Set Target Terrain"))
                     {
                         txn.Start();
-                        WelraDexStorage.WriteData(doc.SiteLocation, "TargetTopoID", topo.Element.UniqueId);
+                        WelraDexStorage.WriteData(doc.SiteLocation, StorageParameters.TargetTopoID, topo.Element.UniqueId);
                         txn.Commit();
                     }
                 }
@@ -685,7 +685,7 @@ namespace WelraDex
         TopoElement GetTargetTerrainFromModel()
         {
             Document doc = App.UIApplication.ActiveUIDocument.Document;
-            string id = WelraDexStorage.ReadData<string>(doc.SiteLocation, "TargetTopoID");
+            string id = WelraDexStorage.ReadData<string>(doc.SiteLocation, StorageParameters.TargetTopoID);
             if (string.IsNullOrEmpty(id))
             {
                 return null;
@@ -930,7 +930,7 @@ namespace WelraDex
 
             win.Title = "WelraDex";
             win.Icon = new System.Windows.Media.Imaging.BitmapImage(new Uri($"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name};component/Resources/Icons/logo-16x16.png"));
-            win.Width = 400; win.Height = 940;
+            win.Width = Constants.MAIN_UI_WIDTH; win.Height = 940;
         }
 
         

@@ -10,7 +10,7 @@ namespace WelraDex
         private static readonly double earthRadius = 6371000.0; //meters, constant
 
         /// <summary>
-        /// This function forces a change in the geoloaction of the Revit file.
+        /// This function forces a change in the geolocation of the Revit file.
         /// </summary>
         /// <param name="doc"></param>
         /// <param name="lat_degrees">Latitude (in angles)</param>
@@ -23,12 +23,12 @@ namespace WelraDex
             site.Latitude = lat_degrees.ToRadians();
             // The flag is stored on the site location so IsGeolocated can tell a deliberate
             // location from Revit's default.
-            doc.SiteLocation.WriteData("IsGeoLocation", true);
+            doc.SiteLocation.WriteData(StorageParameters.IsGeoLocated, true);
         }
 
         public static bool IsGeolocated(this Document doc)
         {
-            return doc.SiteLocation.ReadData<bool>("IsGeoLocation");
+            return doc.SiteLocation.ReadData<bool>(StorageParameters.IsGeoLocated);
         }
 
         /// <summary>
@@ -70,25 +70,25 @@ namespace WelraDex
             var geoLocation = doc.SiteLocation;
             double Y = point.Y.FromInternalUnits(UnitTypeId.Meters);
             double X = point.X.FromInternalUnits(UnitTypeId.Meters);
-            double lat = geoLocation.Latitude / (Math.PI / 180.0) + (Y / earthRadius / (Math.PI / 180.0));
-            double lng = geoLocation.Longitude / (Math.PI / 180.0) + (X / earthRadius / (Math.PI / 180.0)) / Math.Cos(geoLocation.Latitude);
+            double lat = geoLocation.Latitude / Constants.RADIAN_DEGREE + (Y / earthRadius / Constants.RADIAN_DEGREE);
+            double lng = geoLocation.Longitude / Constants.RADIAN_DEGREE + (X / earthRadius / Constants.RADIAN_DEGREE) / Math.Cos(geoLocation.Latitude);
             return new double[] { lat, lng };
         }
 
         private static double DistFromOriginX(this Document doc, double lng)
         {
             var geoLocation = doc.SiteLocation;
-            double lat1 = geoLocation.Latitude / (Math.PI / 180);
-            double lon1 = geoLocation.Longitude / (Math.PI / 180);
+            double lat1 = geoLocation.Latitude / Constants.RADIAN_DEGREE;
+            double lon1 = geoLocation.Longitude / Constants.RADIAN_DEGREE;
             // lat2 is 0, so the first haversine term vanishes and the result is the great-circle
             // distance along the site latitude for the longitude difference.
             double lat2 = 0;
-            double dLon = (lng - lon1) * (Math.PI / 180);
+            double dLon = (lng - lon1) * Constants.RADIAN_DEGREE;
             // lat1 is already in degrees here, so the conversion back to radians is correct.
-            double half_short_angle = Math.Sin(lat2 / 2) * Math.Sin(lat2 / 2) + Math.Cos(lat1 * (Math.PI / 180)) * Math.Cos(lat1 * (Math.PI / 180)) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-            double half_long_angle = 2 * Math.Atan2(Math.Sqrt(half_short_angle), Math.Sqrt(1 - half_short_angle));
+            double a = Math.Sin(lat2 / 2) * Math.Sin(lat2 / 2) + Math.Cos(lat1 * Constants.RADIAN_DEGREE) * Math.Cos(lat1 * Constants.RADIAN_DEGREE) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
+            double centralAngle = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
 
-            var d = earthRadius * half_long_angle;
+            var d = earthRadius * centralAngle;
             if (dLon < 0)
             {
                 d = d * -1;
@@ -99,18 +99,18 @@ namespace WelraDex
         private static double DistFromOriginY(this Document doc, double lat)
         {
             var geoLocation = doc.SiteLocation;
-            double lat1 = geoLocation.Latitude / (Math.PI / 180);
-            double lon1 = geoLocation.Longitude / (Math.PI / 180);
+            double lat1 = geoLocation.Latitude / Constants.RADIAN_DEGREE;
+            double lon1 = geoLocation.Longitude / Constants.RADIAN_DEGREE;
 
-            double dLat = (lat - lat1) * (Math.PI / 180);
+            double dLat = (lat - lat1) * Constants.RADIAN_DEGREE;
             double lon2 = 0;
 
             // lon2 is 0, so the longitude term vanishes and d is the meridian distance,
             // earthRadius times dLat. For example, 0.01 degrees is about 1112 m.
-            double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Cos(lat1 * (Math.PI / 180)) * Math.Cos(lat * (Math.PI / 180)) * Math.Sin(lon2 / 2) * Math.Sin(lon2 / 2);
-            double half_angle = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
+            double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Cos(lat1 * Constants.RADIAN_DEGREE) * Math.Cos(lat * Constants.RADIAN_DEGREE) * Math.Sin(lon2 / 2) * Math.Sin(lon2 / 2);
+            double centralAngle = 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
 
-            var d = earthRadius * half_angle;
+            var d = earthRadius * centralAngle;
             if (dLat < 0)
             {
                 d = d * -1;

@@ -11,7 +11,7 @@ namespace WelraDex
     /// </summary>
     public static class WelraDexStorage
     {
-        private const string VenderId = "zalnotro";
+        private const string VendorId = "zalnotro";
         private const string SchemaGuid_V1 = "d68d6425-1b96-41dc-8729-4646d2350782";
         private const string SchemaGuid_V2 = "e79e7536-2c07-42ed-9830-5757e3461893";
 
@@ -44,22 +44,22 @@ namespace WelraDex
 
                 builder.SetSchemaName("WelraDexSchema_V2");
                 builder.SetReadAccessLevel(AccessLevel.Public);
-                // Vendor write access means only an add-in whose vendor id matches VenderId can
+                // Vendor write access means only an add-in whose vendor id matches VendorId can
                 // write entities of this schema.
                 builder.SetWriteAccessLevel(AccessLevel.Vendor);
-                builder.SetVendorId(VenderId);
+                builder.SetVendorId(VendorId);
 
                 // V1 fields
 
-                builder.AddSimpleField("IsGeoLocation", typeof(bool)).SetDocumentation(
+                builder.AddSimpleField(StorageParameters.IsGeoLocated, typeof(bool)).SetDocumentation(
                   "Determines whether a location has been geo-located.");
 
                 // V2 fields
 
-                builder.AddSimpleField("TargetTopoID", typeof(string)).SetDocumentation(
+                builder.AddSimpleField(StorageParameters.TargetTopoID, typeof(string)).SetDocumentation(
                     "Element ID of the users most recent target topo for this project.");
 
-                builder.AddSimpleField("ImageryFolder", typeof(string)).SetDocumentation(
+                builder.AddSimpleField(StorageParameters.ImageryFolder, typeof(string)).SetDocumentation(
                     "The folder to save imagery files to.");
 
                 schema = builder.Finish();
@@ -129,9 +129,9 @@ namespace WelraDex
                 {
                     // First copy the old data over
 
-                    var IsGeoLocation = prevEntity.Get<bool>("IsGeoLocation");
+                    var isGeoLocated = prevEntity.Get<bool>(StorageParameters.IsGeoLocated);
 
-                    entity.Set<bool>("IsGeoLocation", IsGeoLocation);
+                    entity.Set<bool>(StorageParameters.IsGeoLocated, isGeoLocated);
                 }
             }
 

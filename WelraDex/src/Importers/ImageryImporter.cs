@@ -245,7 +245,7 @@ namespace WelraDex.Importers
                         {
                             // After a sub-element was replaced, the stored target terrain id is
                             // cleared.
-                            WelraDexStorage.WriteData(doc.SiteLocation, "TargetTopoID", string.Empty);
+                            WelraDexStorage.WriteData(doc.SiteLocation, StorageParameters.TargetTopoID, string.Empty);
                         }
                     }
                     // _selectedTopo is replaced even when GenerateTopo returns null, and its
@@ -554,7 +554,7 @@ namespace WelraDex.Importers
         {
             var doc = App.UIApplication.ActiveUIDocument.Document;
             // The folder stored with the project is preferred, then the per-user setting.
-            var lastFolder = WelraDexStorage.ReadData<string>(doc.ProjectInformation, "ImageryFolder");
+            var lastFolder = WelraDexStorage.ReadData<string>(doc.ProjectInformation, StorageParameters.ImageryFolder);
             if (string.IsNullOrEmpty(lastFolder))
             {
                 lastFolder = WelraDexSettings.Default.ImageryFolder;
@@ -567,7 +567,7 @@ namespace WelraDex.Importers
             var doc = App.UIApplication.ActiveUIDocument.Document;
             // The folder is saved both in the project and in the user settings, so the next import
             // can start there from either source.
-            WelraDexStorage.WriteData(doc.ProjectInformation, "ImageryFolder", folder);
+            WelraDexStorage.WriteData(doc.ProjectInformation, StorageParameters.ImageryFolder, folder);
             WelraDexSettings.Default.ImageryFolder = folder;
             WelraDexSettings.Default.Save();
         }
