@@ -74,8 +74,8 @@ namespace WelraDex
             // The sortable "s" timestamp has its colons removed so it can be used in a file name,
             // giving for example "2024-05-01T134502". The process id keeps names apart when two
             // Revit sessions start within the same second.
-            var sauce = DateTime.Now.ToString("s").Replace(":", "");
-            return name + "-" + sauce + "-" + Process.GetCurrentProcess().Id;
+            var timestamp = DateTime.Now.ToString("s").Replace(":", "");
+            return name + "-" + timestamp + "-" + Process.GetCurrentProcess().Id;
         }
 
         /// <summary>

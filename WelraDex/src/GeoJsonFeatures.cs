@@ -48,9 +48,9 @@ namespace WelraDex
             set => _height = value.ToInternalUnits(UnitTypeId.Meters);
         }
         [JsonProperty("extrudedHeight")]
-        private double Alias1 { set => Height = value; }
+        private double ExtrudedHeight { set => Height = value; }
         [JsonProperty("rel_height")]
-        private double Alias2 { set => Height = value; }
+        private double RelHeight { set => Height = value; }
         [JsonProperty("additionalGeometry")]
         public JArray AdditionalGeom { get; set; }
         [JsonProperty("xRow")]

@@ -119,8 +119,7 @@ namespace WelraDex
 
         public static XYZ ToXYZ(this UV uv)
         {
-            var XYZ = new XYZ(uv.U, uv.V, 0);
-            return XYZ;
+            return new XYZ(uv.U, uv.V, 0);
         }
 
         public static bool EqualsIgnoreCase(this string val, string compared)

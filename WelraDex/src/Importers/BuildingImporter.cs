@@ -248,7 +248,7 @@ namespace WelraDex.Importers
 
                 var outerFaceArray = builderResult.GetGeometricalObjects();
 
-                return CreateDirecteShape(importType, outerFaceArray);
+                return CreateDirectShape(importType, outerFaceArray);
             }
             else
             {

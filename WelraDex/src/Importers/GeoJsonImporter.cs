@@ -235,7 +235,7 @@ namespace WelraDex.Importers
             builder.Build();
             var geometricalObjects = builder.GetBuildResult().GetGeometricalObjects();
 
-            var ds = CreateDirecteShape(importType, geometricalObjects);
+            var ds = CreateDirectShape(importType, geometricalObjects);
 
             sharedIdList.Add(ds.Id);
         }
@@ -249,7 +249,7 @@ namespace WelraDex.Importers
             if (_mergeValid)
             {
                 var geomObjects = DensifyAndDrapeLineString(line, importType, mat, properties);
-                ds = CreateDirecteShape(importType, geomObjects);
+                ds = CreateDirectShape(importType, geomObjects);
             }
             else
             {
@@ -435,11 +435,11 @@ namespace WelraDex.Importers
                             translateZ += TopoElement.desiredHeight;
                         }
 
-                        Transform traslate = Transform.CreateTranslation(
+                        Transform translate = Transform.CreateTranslation(
                             new XYZ(0, 0, translateZ)
                         );
 
-                        Solid translatedSolid = SolidUtils.CreateTransformed(intersectSolid, traslate);
+                        Solid translatedSolid = SolidUtils.CreateTransformed(intersectSolid, translate);
 
                         // The raised piece is cut back by the terrain so that only the slab above
                         // the ground remains. If the cut returns nothing usable, the uncut raised
@@ -488,7 +488,7 @@ namespace WelraDex.Importers
                         builder.Build();
                         var geometricalObjects = builder.GetBuildResult().GetGeometricalObjects();
 
-                        ds = CreateDirecteShape(importType, geometricalObjects);
+                        ds = CreateDirectShape(importType, geometricalObjects);
                     }
                 }
                 catch (Autodesk.Revit.Exceptions.ApplicationException e)
@@ -574,7 +574,7 @@ namespace WelraDex.Importers
             }
 
 
-            return geometricalObjects == null ? null : CreateDirecteShape(importType, geometricalObjects);
+            return geometricalObjects == null ? null : CreateDirectShape(importType, geometricalObjects);
         }
 
         protected virtual DirectShape StandardLineStringDs(List<List<double>> line, DirectShapeType importType, Material mat, FeatureProperties properties)
@@ -584,7 +584,7 @@ namespace WelraDex.Importers
 
             var linestring = createLineCurve(line, z_value);
 
-            return CreateDirecteShape(importType, linestring);
+            return CreateDirectShape(importType, linestring);
         }
 
         /// <summary>
@@ -677,7 +677,7 @@ namespace WelraDex.Importers
         /// Every imported element is a Generic Model DirectShape tagged with the application id and
         /// the type name, and named after the type.
         /// </summary>
-        protected DirectShape CreateDirecteShape(DirectShapeType importType, IList<GeometryObject> objects)
+        protected DirectShape CreateDirectShape(DirectShapeType importType, IList<GeometryObject> objects)
         {
             DirectShape ds = DirectShape.CreateElement(doc, new ElementId(BuiltInCategory.OST_GenericModel));
             ds.ApplicationId = "WelraDex";
@@ -1173,9 +1173,9 @@ namespace WelraDex.Importers
         protected Material GetRoofMaterial(string color)
         {
             // Lower-cased so that colour strings differing only by case map to one material name.
-            var clookupColor = color.ToLower();
-            Color manual_color = GF.ParseColor(clookupColor);
-            var newMat = GF.CreateMaterial(doc, "PM-"+clookupColor, manual_color);
+            var lookupColor = color.ToLower();
+            Color manual_color = GF.ParseColor(lookupColor);
+            var newMat = GF.CreateMaterial(doc, "PM-"+lookupColor, manual_color);
             newMat.UseRenderAppearanceForShading = true;
             return newMat;
         }

@@ -59,7 +59,7 @@ namespace WelraDex.Importers
                 YSize = ySize;
             }
         }
-        private class SubregionFailureOptions : PMFailuresProcessor
+        private class SubregionFailuresProcessor : PMFailuresProcessor
         {
             public static string? OverlapReason { get; } = "Imagery subregions cannot intersect with existing subregions on the target topography. Operation cancelled.";
             public static string? NoOverlapReason { get; } = "Imagery subregions do not overlap with selected topography.";
@@ -106,7 +106,7 @@ namespace WelraDex.Importers
 
         protected override PMFailuresProcessor GetFailuresProcessor()
         {
-            return new SubregionFailureOptions();
+            return new SubregionFailuresProcessor();
         }
 
         protected override void OnBeforeFileDownload()
@@ -175,9 +175,9 @@ namespace WelraDex.Importers
                     if (mergeTopo.HasSubElements()
                         && !mergeTopo.IsSubElement())
                     {
-                        var result = PMMessages.ShowWarning(string.Format($"The target terrain {{1}} has existing {{0}}s that might cause problems with the import.\r\n\r\n" +
-                            $"Would you like to remove all existing {{0}}s on the target {{1}}?\r\n\r\n" +
-                            $"Click 'Yes' to delete all {{0}}s. Click 'No' to leave existing {{0}}s and continue operation.", mergeTopo.SubElementDisplayText(), mergeTopo.TopoDisplayText()), MessageBoxButton.YesNo);
+                        var result = PMMessages.ShowWarning(string.Format("The target terrain {1} has existing {0}s that might cause problems with the import.\r\n\r\n" +
+                            "Would you like to remove all existing {0}s on the target {1}?\r\n\r\n" +
+                            "Click 'Yes' to delete all {0}s. Click 'No' to leave existing {0}s and continue operation.", mergeTopo.SubElementDisplayText(), mergeTopo.TopoDisplayText()), MessageBoxButton.YesNo);
                         if (result == MessageBoxResult.Yes)
                         {
                             // This branch runs only when IsSubElement was false, so the parent
@@ -260,11 +260,11 @@ namespace WelraDex.Importers
                     if (ex.Message.EqualsIgnoreCase("The given curve loops intersect with curve loops of existing Subregions hosted on the same Topography surface.") ||
                     ex.Message.EqualsIgnoreCase("The given curve loops intersect with curve loops of existing SiteSubRegions hosted on the same topography surface."))
                     {
-                        throw new WelraDexException(SubregionFailureOptions.OverlapReason, ex);
+                        throw new WelraDexException(SubregionFailuresProcessor.OverlapReason, ex);
                     }
                     else if (ex.Message.EqualsIgnoreCase("Cannot associate the new subregion with the assigned target because there is no geometric overlap, or they have mismatched design options."))
                     {
-                        throw new WelraDexException(SubregionFailureOptions.NoOverlapReason, ex);
+                        throw new WelraDexException(SubregionFailuresProcessor.NoOverlapReason, ex);
                     }
                     throw;
                 }
@@ -282,9 +282,9 @@ namespace WelraDex.Importers
             // at zero.
             if (token == null)
                 return XYZ.Zero;
-            var lat = token[0].Value<double>();
-            var lng = token[1].Value<double>();
-            return LocationConverter.PointFromLatLng(App.UIApplication.ActiveUIDocument.Document, lng, lat);
+            var lng = token[0].Value<double>();
+            var lat = token[1].Value<double>();
+            return LocationConverter.PointFromLatLng(App.UIApplication.ActiveUIDocument.Document, lat, lng);
         }
         private IList<GeometryData> GetGeometryData(NodeData parentNode, Dictionary<int, MaterialObject> matIndex_matObj)
         {
@@ -323,9 +323,8 @@ namespace WelraDex.Importers
                         double minLat = bounds.SelectToken("minLat").Value<double>();
                         double maxLat = bounds.SelectToken("maxLat").Value<double>();
 
-                        // PointFromLatLng takes latitude first here, while GetPointFromToken
-                        // passes the token's second value first, because the cell corners are
-                        // stored as lng_lat pairs.
+                        // PointFromLatLng takes latitude first, here as in GetPointFromToken,
+                        // which reads the cell corners' lng_lat pairs.
                         XYZ pointTL = LocationConverter.PointFromLatLng(doc, maxLat, minLng);
                         XYZ pointBL = LocationConverter.PointFromLatLng(doc, minLat, minLng);
                         XYZ pointBR = LocationConverter.PointFromLatLng(doc, minLat, maxLng);
@@ -480,7 +479,7 @@ namespace WelraDex.Importers
                         // A unique material name is used both as the Revit material and appearance
                         // names and as the file name prefix. The added GUID keeps repeated imports
                         // from overwriting image files in the same folder.
-                        var materialName = GF.UniqueMatName(doc, "PM ImageryTile " + $"{i}");
+                        var materialName = GF.UniqueMatName(doc, $"PM ImageryTile {i}");
                         var path = Path.Combine(_imageFolder, $"{materialName}_{Guid.NewGuid():N}.{ext}");
                         File.WriteAllBytes(path, Convert.FromBase64String(texture.URLOrBase64));
                         var revitMaterialId = Material.Create(doc, materialName);
@@ -512,7 +511,7 @@ namespace WelraDex.Importers
                                 (genericDiffuseAsset.FindByName(UnifiedBitmap.TextureVRepeat) as AssetPropertyBoolean).Value = false;
                             }
                             editScope.Commit(true);
-                        };
+                        }
 
                     }
                     matIndex_matObj[i] = materialObject;
