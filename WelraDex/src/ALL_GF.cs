@@ -54,7 +54,7 @@ namespace WelraDex
 
         public static void OpenURL(string url)
         {
-            Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         public static void OpenFolder(string folderPath)
@@ -340,9 +340,7 @@ namespace WelraDex
 
             // Loop each failure and obey the order of actions from the arrays.
 
-            IList<FailureMessageAccessor> failureMessages = new List<FailureMessageAccessor>();
-
-            failureMessages = failuresAccessor.GetFailureMessages();
+            IList<FailureMessageAccessor> failureMessages = failuresAccessor.GetFailureMessages();
 
             int failuresToResolveCounter = 0;
             int failuresToAcceptCounter = 0;

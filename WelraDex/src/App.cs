@@ -157,8 +157,7 @@ namespace WelraDex
         }
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            bool resp = CheckForUpdate();
-            return resp == true ? Result.Succeeded : Result.Failed;
+            return CheckForUpdate() ? Result.Succeeded : Result.Failed;
         }
     }
 
@@ -551,9 +550,8 @@ namespace WelraDex
                 };
                 await ExecuteJs(WebResponse.startImportFromPlugin, location);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 await ExecuteJs(WebResponse.errorStartImportFromPlugin);
             }
         }

@@ -272,8 +272,7 @@ namespace WelraDex.Importers
             double maxLength = 2.0; // feet
 
             var geomValues = new List<GeometryObject>();
-            XYZ prev = new XYZ();
-            prev = null;
+            XYZ prev = null;
             int i = 0;
             foreach (var point in line)
             {
@@ -543,8 +542,8 @@ namespace WelraDex.Importers
             var profileLoops = createProfileLoops(polygon, extrude_dir, z_value);
 
 
-            TessellatedShapeBuilder builder2 = new TessellatedShapeBuilder();
-            builder2.OpenConnectedFaceSet(true);
+            TessellatedShapeBuilder builder = new TessellatedShapeBuilder();
+            builder.OpenConnectedFaceSet(true);
             List<IList<XYZ>> newLoops = new List<IList<XYZ>>();
             foreach (CurveLoop loop in profileLoops)
             {
@@ -559,14 +558,14 @@ namespace WelraDex.Importers
             if (newLoops.Count > 0) // theres faces in it
             {
                 TessellatedFace ts = new TessellatedFace(newLoops, mat.Id);
-                builder2.AddFace(ts);
+                builder.AddFace(ts);
             }
-            builder2.CloseConnectedFaceSet();    
-            builder2.Build();
+            builder.CloseConnectedFaceSet();    
+            builder.Build();
             IList<GeometryObject> geometricalObjects;
             try
             {
-                geometricalObjects = builder2.GetBuildResult().GetGeometricalObjects();
+                geometricalObjects = builder.GetBuildResult().GetGeometricalObjects();
             }
             catch (Autodesk.Revit.Exceptions.InvalidOperationException)
             {
@@ -999,8 +998,7 @@ namespace WelraDex.Importers
                 CurveLoop curveloop = new CurveLoop();
                 List<Curve> curves = new List<Curve>();
 
-                XYZ prev = new XYZ();
-                prev = null;
+                XYZ prev = null;
                 int i = 0;
                 foreach (var point in points)
                 {
@@ -1084,8 +1082,7 @@ namespace WelraDex.Importers
         {
             
             List<GeometryObject> curves = new List<GeometryObject>();
-            XYZ prev = new XYZ();
-            prev = null;
+            XYZ prev = null;
             int i = 0;
             foreach (var point in line)
             {
@@ -1182,9 +1179,7 @@ namespace WelraDex.Importers
 
         private DirectShapeType GetImportType(string importCatName)
         {
-            Category cat;
-            var bic = BuiltInCategory.OST_GenericModel;
-            cat = doc.Settings.Categories.get_Item(bic);
+            Category cat = doc.Settings.Categories.get_Item(BuiltInCategory.OST_GenericModel);
             // Matched by exact name across all DirectShapeTypes in the document. A new type is
             // created in Generic Model only when no match exists.
             var importType = new FilteredElementCollector(doc)

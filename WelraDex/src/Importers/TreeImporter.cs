@@ -102,13 +102,13 @@ namespace WelraDex.Importers
                     // above; points with no hit are skipped.
                     XYZ topCoord = new XYZ(xyz.X, xyz.Y, _selectedTopo.MaxHeight() + 100);
                     XYZ direction = -XYZ.BasisZ;
-                    var pt2 = intersector.FindNearest(topCoord, direction);
+                    var context = intersector.FindNearest(topCoord, direction);
 
-                    if (pt2 == null)
+                    if (context == null)
                     {
                         continue;
                     }
-                    xyz = new XYZ(xyz.X, xyz.Y, pt2.GetReference().GlobalPoint.Z);
+                    xyz = new XYZ(xyz.X, xyz.Y, context.GetReference().GlobalPoint.Z);
                 }
 
 
