@@ -8,8 +8,8 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // Jobs 7, 8 and 9: roads and the like, buildings and land cover, without a target terrain: a whole
-    // deliverable through OnImport, and feature by feature as OnImport hands each to AddDataFeature.
+    // Roads and the like, buildings and land cover, without a target terrain: a whole deliverable
+    // through OnImport, and feature by feature as OnImport hands each to AddDataFeature.
     // GeoJsonImporter.ImportPolygonCoords names WPF's message box types, so the JIT can't compile it
     // here: flat polygons are reached through StandardPolygonDs, which it calls without a terrain.
     [Collection(RevitHost.Name)]

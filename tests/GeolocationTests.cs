@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // Job 19: the first import geolocates the model; later ones measure their distance from it.
+    // The first import geolocates the model; later ones measure their distance from it.
     [Collection(RevitHost.Name)]
     public class GeolocationTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // Job 12: the imagery GLB as ImageryImporter reads it, and the grouping of the cells' corners.
+    // The imagery GLB as ImageryImporter reads it, and the grouping of the cells' corners.
     public class ImageryTests
     {
         // A 1 x 1 PNG.

@@ -8,8 +8,8 @@ using Xunit;
 namespace WelraDex.Tests
 {
     // The rules the imports rest on: which importer a transaction gets, colours, unique names, the
-    // failures met on commit, heights in metres, the point cloud's zip (job 13) and the saved
-    // deliverable paths (job 17).
+    // failures met on commit, heights in metres, the point cloud's zip and the saved
+    // deliverable paths.
     [Collection(RevitHost.Name)]
     public class ImportRulesTests
     {

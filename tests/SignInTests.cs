@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // Jobs 4 and 5: sign-in and the relay of the page's requests, through AuthServerWrapper over the
+    // Sign-in and the relay of the page's requests, through AuthServerWrapper over the
     // sign-in stand-in, as MainUI drives it.
     public class SignInTests
     {

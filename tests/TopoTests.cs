@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // Jobs 11 and 15: the terrain toposolid, its subdivisions, and the target terrain kept in the model.
+    // The terrain toposolid, its subdivisions, and the target terrain kept in the model.
     [Collection(RevitHost.Name)]
     public class TopoTests
     {

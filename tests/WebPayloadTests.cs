@@ -3,7 +3,7 @@ using Xunit;
 
 namespace WelraDex.Tests
 {
-    // Jobs 6 and 15: the page's message as MainUI reads it, and its payload as the handler reads it.
+    // The page's message as MainUI reads it, and its payload as the handler reads it.
     public class WebPayloadTests
     {
         private const string META = "{\"type\":\"Buildings\",\"source\":\"OSM\",\"download_url\":\"https://data.example/d?id=7\",\"txn_id\":42,\"origin\":[-73.98,40.75],\"options\":{\"merge\":false,\"height_enabled\":true}}";
