@@ -165,15 +165,15 @@ namespace WelraDex.Importers
             {
                 XYZ normal = XYZ.BasisZ;
 
-                IList<CurveLoop> loop = createProfileLoops(polygon, normal, properties.BaseHeight);
+                IList<CurveLoop> loops = createProfileLoops(polygon, normal, properties.BaseHeight);
 
                 if(_mergeValid)
                 {
                     // Compute the minimum surface elevation
 
-                    foreach (CurveLoop pts in loop)
+                    foreach (CurveLoop curveLoop in loops)
                     {
-                        foreach (var curve in pts)
+                        foreach (var curve in curveLoop)
                         {
                             var pt_start = curve.GetEndPoint(0);
 
@@ -206,7 +206,7 @@ namespace WelraDex.Importers
 
                 // The solid is rebuilt as tessellated faces so that the DirectShape is made from
                 // explicit triangles-and-loops geometry.
-                var faces = GeometryCreationUtilities.CreateExtrusionGeometry(loop, normal, height)
+                var faces = GeometryCreationUtilities.CreateExtrusionGeometry(loops, normal, height)
                                     .Faces.Cast<Face>()
                                     .ToList();
 
@@ -217,17 +217,17 @@ namespace WelraDex.Importers
 
                 foreach (var face in faces)
                 {
-                    var outer_edges = face.GetEdgesAsCurveLoops();
+                    var edge_loops = face.GetEdgesAsCurveLoops();
 
                     var loop_pts = new List<IList<XYZ>>();
 
-                    foreach (var pts in outer_edges)
+                    foreach (var curveLoop in edge_loops)
                     {
                         var curve_pts = new List<XYZ>();
 
                         // Tesselate the points
 
-                        foreach (var curve in pts)
+                        foreach (var curve in curveLoop)
                         {
                             // Skip(1) drops each curve's first point, which repeats the previous
                             // curve's end point, so loop vertices are not duplicated.

@@ -166,8 +166,8 @@ namespace WelraDex.Importers
 
         protected void ImportLineString(Feature feature, DirectShapeType importType, Material newMat, List<ElementId> sharedIdList)
         {
-            var polygon = feature.Geometry.LineStringCoordinates;
-            ImportLineStringCoords(polygon, sharedIdList, importType, newMat, feature.Properties);
+            var line = feature.Geometry.LineStringCoordinates;
+            ImportLineStringCoords(line, sharedIdList, importType, newMat, feature.Properties);
             ImportAdditionalGeom(feature, importType, newMat, sharedIdList);
         }
 
@@ -314,14 +314,14 @@ namespace WelraDex.Importers
                             // Splits into equal steps no longer than about maxLength. For example,
                             // a distance of 5 ft gives floor(2.5) = 2 steps of 2.5 ft each.
                             double num_inter = Math.Floor(distance / maxLength);
-                            double maxAmp = distance / num_inter;
-                            XYZ totstep = (current - prev).Normalize();
+                            double stepLength = distance / num_inter;
+                            XYZ stepDirection = (current - prev).Normalize();
                             for (int s = 0; s < num_inter; s++)
                             {
                                 // The step is taken in 3D along the original prev→current
                                 // direction from the already draped prev. Each intermediate point
                                 // is then re-projected onto the terrain.
-                                XYZ inter = prev + (totstep * maxAmp);
+                                XYZ inter = prev + (stepDirection * stepLength);
                                 inter = ApplyTopoElevationToPoint(inter);
                                 geomValues.Add(Line.CreateBound(prev, inter));
                                 // Advancing prev keeps the segments chained. Because the direction
@@ -371,9 +371,9 @@ namespace WelraDex.Importers
         protected XYZ ApplyTopoElevationToPoint(XYZ point)
         {
             double z;
-            var bottom_point = new XYZ(point.X, point.Y, _selectedTopo.MaxHeight() + 100);
+            var ray_origin = new XYZ(point.X, point.Y, _selectedTopo.MaxHeight() + 100);
             var ray_dir = -XYZ.BasisZ;
-            var reference = intersector.FindNearest(bottom_point, ray_dir);
+            var reference = intersector.FindNearest(ray_origin, ray_dir);
             if(reference != null)
             {
                 z = reference.GetReference().GlobalPoint.Z;
